@@ -43,7 +43,7 @@ namespace EntitiesPlus
         /// Only a boolean true counts; a missing key or any other value type means the mod is
         /// absent.
         /// </summary>
-        private static bool Present(Player player) { if (player == null) return false; return player.CustomProperties.TryGetValue(Key, out var v) && v is bool b && b; }
+        private static bool Present(Photon.Realtime.Player player) { if (player == null) return false; return player.CustomProperties.TryGetValue(Key, out var v) && v is bool b && b; }
         private void Advertise(bool value)
         {
             var local = PhotonNetwork.LocalPlayer; if (local == null) return;
