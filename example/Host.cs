@@ -127,10 +127,11 @@ namespace EntitiesPlus.Example
             for (int frame = 0; frame < Math.Round(seconds * Engine.FramesPerSecond); frame++) Engine.Frame();
         }
 
-        /// <summary>What the player sees and hears: the overlay's texts, the music, the cursor and each logo over another player.</summary>
+        /// <summary>What the player sees and hears: the overlay's texts and face, the music, the cursor and each logo over another player.</summary>
         public List<string> Report()
         {
             var seen = Object.FindObjectsOfType<Text>().Where(t => t.gameObject.activeInHierarchy && t.text.Length > 0).Select(t => t.name + ": " + t.text.Replace("\n", " ")).ToList();
+            seen.AddRange(Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.activeInHierarchy).Select(i => "face: " + i.name));
             seen.AddRange(Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying).Select(s => "music: " + s.clip.name + (s.mute ? " (muted)" : "")));
             if (Cursor.visible) seen.Add("cursor: free");
             seen.AddRange(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.gameObject.activeInHierarchy).Select(r => "logo over " + r.transform.parent.gameObject.name + " at " + r.transform.position));
