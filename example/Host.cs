@@ -64,7 +64,7 @@ namespace EntitiesPlus.Example
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         }
 
-        private static string BadgeKey { get { return (string)typeof(ModBadge).GetField("Key", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); } }
+        public static string BadgeKey { get { return (string)typeof(ModBadge).GetField("Key", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); } }
 
         private static Character Spawn(string name, Photon.Realtime.Player owner, Vector3 at, params Type[] controls)
         {
@@ -134,7 +134,7 @@ namespace EntitiesPlus.Example
             seen.AddRange(Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.activeInHierarchy).Select(i => "face: " + i.name));
             seen.AddRange(Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying).Select(s => "music: " + s.clip.name + (s.mute ? " (muted)" : "")));
             if (Cursor.visible) seen.Add("cursor: free");
-            seen.AddRange(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.gameObject.activeInHierarchy).Select(r => "logo over " + r.transform.parent.gameObject.name + " at " + r.transform.position));
+            seen.AddRange(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.gameObject.activeInHierarchy).Select(r => "logo over " + r.transform.parent.gameObject.name + " at " + r.transform.position + ", " + r.transform.lossyScale.x.ToString("0.00", CultureInfo.InvariantCulture) + " wide"));
             return seen;
         }
 

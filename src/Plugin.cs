@@ -91,6 +91,7 @@ namespace EntitiesPlus {
                 Schedule(); StartCoroutine(LoadAssets());
                 Log("ENTITIES PLUS 0.1.6 loaded. Press G during gameplay to summon RANSOM.");
                 StartCoroutine(PatchReport());
+                ModBadge.Attach(this);
             } catch (Exception error) { FailSafe(error); }
         }
 
