@@ -19,7 +19,7 @@ namespace EntitiesPlus.Example
 {
     public sealed class Host : IDisposable
     {
-        public readonly Character Local, Modded, Plain;
+        public readonly Character Local, Modded;
         public readonly Plugin Plugin;
         private readonly Scoutmaster scoutmaster;
 
@@ -38,7 +38,7 @@ namespace EntitiesPlus.Example
             var modded = new Photon.Realtime.Player();
             modded.SetCustomProperties(new Hashtable { { BadgeKey, true } });
             Modded = Spawn("Modded scout", modded, new Vector3(3, 0, 4));
-            Plain = Spawn("Plain scout", new Photon.Realtime.Player(), new Vector3(-3, 0, 4));
+            Spawn("Plain scout", new Photon.Realtime.Player(), new Vector3(-3, 0, 4));
 
             // The local character holds an apple and wears a backpack with a rope inside.
             var apple = MakeItem("Apple", 1, Vector3.zero, ItemState.Held);
@@ -130,11 +130,11 @@ namespace EntitiesPlus.Example
         /// <summary>What the player sees and hears: the overlay's texts and face, the music, the cursor and each logo over another player.</summary>
         public List<string> Report()
         {
-            var seen = Object.FindObjectsOfType<Text>().Where(t => t.gameObject.activeInHierarchy && t.text.Length > 0).Select(t => t.name + ": " + t.text.Replace("\n", " ")).ToList();
-            seen.AddRange(Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.activeInHierarchy).Select(i => "face: " + i.name));
+            var seen = Object.FindObjectsOfType<Text>().Where(t => t.text.Length > 0).Select(t => t.name + ": " + t.text.Replace("\n", " ")).ToList();
+            seen.AddRange(Object.FindObjectsOfType<RawImage>().Select(i => "face: " + i.name));
             seen.AddRange(Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying).Select(s => "music: " + s.clip.name + (s.mute ? " (muted)" : "")));
             if (Cursor.visible) seen.Add("cursor: free");
-            seen.AddRange(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.gameObject.activeInHierarchy).Select(r => "logo over " + r.transform.parent.gameObject.name + " at " + r.transform.position + ", " + r.transform.lossyScale.x.ToString("0.00", CultureInfo.InvariantCulture) + " wide"));
+            seen.AddRange(Object.FindObjectsOfType<MeshRenderer>().Select(r => "logo over " + r.transform.parent.gameObject.name + " at " + r.transform.position + ", " + r.transform.lossyScale.x.ToString("0.00", CultureInfo.InvariantCulture) + " wide"));
             return seen;
         }
 

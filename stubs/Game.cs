@@ -73,9 +73,9 @@ public class CharacterAfflictions : MonoBehaviour
     /// <summary>Weight follows what the player still carries: the slots, and the bag's contents.</summary>
     private void UpdateWeight()
     {
-        var player = GetComponent<Character>().player;
-        var bag = BackpackReference.GetFromEquippedBackpack(GetComponent<Character>()).GetData();
-        var slots = player.itemSlots.Append(player.tempFullSlot).Append(player.backpackSlot).Concat(bag == null ? new ItemSlot[0] : bag.itemSlots);
+        var character = GetComponent<Character>();
+        var bag = BackpackReference.GetFromEquippedBackpack(character).GetData();
+        var slots = character.player.AllSlots.Concat(bag == null ? new ItemSlot[0] : bag.itemSlots);
         currentStatuses[(int)STATUSTYPE.Weight] = Mathf.Clamp01(WeightPerItem * slots.Count(slot => !slot.IsEmpty()));
     }
 }
@@ -150,11 +150,12 @@ public class Player : MonoBehaviour
     public ItemSlot[] itemSlots = { new ItemSlot(0), new ItemSlot(1), new ItemSlot(2) };
     public ItemSlot tempFullSlot = new ItemSlot(250);
     public ItemSlot backpackSlot = new ItemSlot(3);
+    internal IEnumerable<ItemSlot> AllSlots { get { return itemSlots.Append(tempFullSlot).Append(backpackSlot); } }
 
     /// <summary>Empties the slot with that id; the backpack slot takes the bag with its contents.</summary>
     public void EmptySlot(Optionable<byte> slot, bool sync)
     {
-        foreach (var itemSlot in itemSlots.Append(tempFullSlot).Append(backpackSlot)) if (itemSlot.itemSlotID == slot.Value) itemSlot.EmptyOut();
+        foreach (var itemSlot in AllSlots) if (itemSlot.itemSlotID == slot.Value) itemSlot.EmptyOut();
     }
 
     /// <summary>Sends the inventory to the other players; in the offline room there is no one to send it to.</summary>

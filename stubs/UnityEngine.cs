@@ -16,7 +16,7 @@ namespace UnityEngine
         public static implicit operator bool(Object value) { return value is not null && !value.destroyed; }
         public static void Destroy(Object value) { if (value) value.Release(); }
         internal virtual void Release() { destroyed = true; }
-        public static T[] FindObjectsOfType<T>() where T : Component { return Engine.objects.SelectMany(o => o.GetComponents<T>()).ToArray(); }
+        public static T[] FindObjectsOfType<T>() where T : Component { return Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.GetComponents<T>()).ToArray(); }
     }
 
     public sealed class GameObject : Object
@@ -351,7 +351,7 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
     }
-    public sealed class Camera : Behaviour { public static Camera main { get { return FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled); } } }
+    public sealed class Camera : Behaviour { public static Camera main { get { return FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled); } } }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public sealed class Canvas : Behaviour { public RenderMode renderMode { get; set; } public int sortingOrder { get; set; } }
     public sealed class CanvasRenderer : Component { }
