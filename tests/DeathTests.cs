@@ -101,12 +101,13 @@ namespace EntitiesPlus.Tests
         public void RansomIsBlamedForItsPunishmentUnlessAFallCameLater()
         {
             using var host = Setup.Start(OnlyGuiding);
-            host.Wait(1);
-            host.Do("g"); host.Wait(0.5f); host.Do("move"); host.Wait(62);
+            RansomTests.StartHunt(host);
+            host.Wait(60);
             host.Do("die");
             Assert.Equal("Ransom", LastCause());
             host.Do("revive");
-            host.Do("g"); host.Wait(0.5f); host.Do("move"); host.Wait(62);
+            RansomTests.StartHunt(host);
+            host.Wait(60);
             host.Do("fall 0.01");
             host.Do("die");
             Assert.Equal("Fall", LastCause());

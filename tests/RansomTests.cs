@@ -11,7 +11,7 @@ namespace EntitiesPlus.Tests
         private const string Target = "Message: FIND 2 ";
 
         /// <summary>G, a move after the grace, and the download: returns the kind to find.</summary>
-        private static string StartHunt(Host host)
+        internal static string StartHunt(Host host)
         {
             host.Wait(1); host.Do("g"); host.Wait(0.5f); host.Do("move");
             Assert.Contains("Message: DOWNLOADING INTO SCOUT... 0%", host.Report());
