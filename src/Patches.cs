@@ -1,12 +1,10 @@
-using BepInEx;
 using HarmonyLib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
-using Photon.Pun;
-using Zorro.Core;
 
 namespace EntitiesPlus
 {
@@ -87,7 +85,7 @@ namespace EntitiesPlus
         {
             // Rounds up so a partial second still shows; 59.2 seconds left gives 60, shown as
             // "01:00", and a passed deadline shows "00:00".
-            int s = (int)Math.Ceiling((double)Math.Max(0f, deadline - now));
+            int s = (int)Math.Ceiling(Math.Max(0f, deadline - now));
             return (s / 60).ToString("00") + ":" + (s % 60).ToString("00");
         }
     }
@@ -106,22 +104,22 @@ namespace EntitiesPlus
     [HarmonyPatch]
     internal static class FallEvidence
     {
-        static System.Reflection.MethodBase TargetMethod()
+        static MethodBase TargetMethod()
         {
             // Discover the compatible AddStatus(status, amount, bool...) overload.
             // Encountering duplicates is a hard failure, never a guessed patch.
-            System.Reflection.MethodInfo selected = null;
-            foreach (System.Reflection.MethodInfo method in typeof(CharacterAfflictions).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+            MethodInfo selected = null;
+            foreach (MethodInfo method in typeof(CharacterAfflictions).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static))
             {
                 if (method.Name != "AddStatus") continue;
-                System.Reflection.ParameterInfo[] parameters = method.GetParameters();
+                ParameterInfo[] parameters = method.GetParameters();
                 if (parameters.Length < 2 || parameters[0].ParameterType != typeof(CharacterAfflictions.STATUSTYPE) || parameters[1].ParameterType != typeof(float)) continue;
                 bool optionalOnly = true;
                 for (int i = 2; i < parameters.Length; i++) if (parameters[i].ParameterType != typeof(bool)) optionalOnly = false;
                 if (!optionalOnly) continue;
                 // Throwing here aborts the patch instead of hooking an arbitrary overload when
                 // several take status, float and only bools.
-                if (selected != null) throw new System.Reflection.AmbiguousMatchException("More than one compatible AddStatus overload");
+                if (selected != null) throw new AmbiguousMatchException("More than one compatible AddStatus overload");
                 selected = method;
             }
             if (selected == null) throw new MissingMethodException("CharacterAfflictions.AddStatus(status, amount, bool...) is unavailable");
@@ -190,7 +188,7 @@ namespace EntitiesPlus
         /// Collected once; every public bool on CharacterInput except pauseWasPressed is cleared,
         /// so pause still works on the death screen.
         /// </summary>
-        static readonly System.Reflection.FieldInfo[] buttons = typeof(CharacterInput).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
+        static readonly FieldInfo[] buttons = typeof(CharacterInput).GetFields(BindingFlags.Instance | BindingFlags.Public)
             .Where(f => f.FieldType == typeof(bool) && f.Name != "pauseWasPressed").ToArray();
 
         static void Postfix(CharacterInput __instance)
@@ -198,7 +196,7 @@ namespace EntitiesPlus
             // Applies only to the input object of the local character, never to other characters'
             // inputs.
             if (!Plugin.DeathShowing || Character.localCharacter == null || !ReferenceEquals(Character.localCharacter.input, __instance)) return;
-            foreach (System.Reflection.FieldInfo field in buttons) field.SetValue(__instance, false);
+            foreach (FieldInfo field in buttons) field.SetValue(__instance, false);
             __instance.movementInput = Vector2.zero;
             __instance.lookInput = Vector2.zero;
             __instance.scrollInput = 0f;
