@@ -367,10 +367,10 @@ namespace EntitiesPlus {
             if (possible.Count == 0) return false;
 
             var selected = possible[UnityEngine.Random.Range(0, possible.Count)];
-            var prefabrica = PickupPrefab(selected[0]);
-            targetId = prefabrica.itemID;
+            var targetPrefab = PickupPrefab(selected[0]);
+            targetId = targetPrefab.itemID;
             // Falls back to the object name when the item has no display name.
-            targetName = prefabrica.GetName() ?? prefabrica.name;
+            targetName = targetPrefab.GetName() ?? targetPrefab.name;
             return true;
         }
 
@@ -605,23 +605,23 @@ namespace EntitiesPlus {
         private void RenderLightParticles(float fade) {
             var area = ((RectTransform)particleLayer.transform).rect;
             float age = Time.time - phaseStart;
-            bool insane = lightName == "Mischievous Light";
+            bool mischievous = lightName == "Mischievous Light";
             for (int i = 0; i < lightParticles.Length; i++) {
                 // Each mote loops bottom to top; the red light moves 1.5 times faster.
-                float travel = Mathf.Repeat(particlePhase[i] + age * particleSpeed[i] * (insane ? 1.5f : 1f), 1f);
-                float drift = Mathf.Sin(age * (insane ? 1.8f : .45f) + i * 1.7f) * (insane ? 25f : 45f);
+                float travel = Mathf.Repeat(particlePhase[i] + age * particleSpeed[i] * (mischievous ? 1.5f : 1f), 1f);
+                float drift = Mathf.Sin(age * (mischievous ? 1.8f : .45f) + i * 1.7f) * (mischievous ? 25f : 45f);
                 float x = (particleX[i] - .5f) * area.width + drift;
                 float y = (travel - .5f) * area.height;
-                float size = particleSize[i] * (insane ? .65f : 1f);
+                float size = particleSize[i] * (mischievous ? .65f : 1f);
                 Place(lightParticles[i].rectTransform, new Vector2(.5f,.5f), new Vector2(x, y),
-                    new Vector2(size, insane ? size * 1.8f : size));
+                    new Vector2(size, mischievous ? size * 1.8f : size));
                 // Dim them where they cross the message column.
                 float verticalFade = Mathf.Sin(travel * Mathf.PI);
                 // The column roughly matches the message box placed at y −230 with height 160 and
                 // width 1200.
                 bool nearReadingColumn = Mathf.Abs(x) < 620 && y > -330 && y < -130;
                 float readabilityFade = nearReadingColumn ? .18f : 1f;
-                float pulse = .65f + .35f * Mathf.Sin(age * (insane ? 8f : 2f) + i);
+                float pulse = .65f + .35f * Mathf.Sin(age * (mischievous ? 8f : 2f) + i);
                 lightParticles[i].color = new Color(lightColor.r, lightColor.g, lightColor.b, fade * verticalFade * pulse * readabilityFade * .8f);
             }
         }
