@@ -64,7 +64,7 @@ namespace EntitiesPlus
             if (values == null) return new string[0];
             // Negative values are treated as zero in the total, so they cannot cancel out positive
             // ones.
-            float total = values.Sum(v => System.Math.Max(0f, v));
+            float total = values.Sum(v => Math.Max(0f, v));
             // A total of 0.99 or less counts as not enough to have caused the death, and returns
             // no contributors. Null input also gives an empty array.
             if (total <= 0.99f) return new string[0];
